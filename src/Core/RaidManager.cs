@@ -640,9 +640,9 @@ namespace RaidMaster.Core
                 return true;
             }
 
-            // PerPlayer uses the player's own keys. The other mode uses world global keys, or an
+            // PlayerKeys uses the player's own keys. The other mode uses world global keys, or an
             // empty set if ZoneSystem is absent, in which case any required key fails.
-            var activeKeys = (mode == ProgressionMode.PerPlayer) ? p.Keys : new HashSet<string>(ZoneSystem.instance != null ? ZoneSystem.instance.GetGlobalKeys() : new List<string>(), StringComparer.OrdinalIgnoreCase);
+            var activeKeys = (mode == ProgressionMode.PlayerKeys) ? p.Keys : new HashSet<string>(ZoneSystem.instance != null ? ZoneSystem.instance.GetGlobalKeys() : new List<string>(), StringComparer.OrdinalIgnoreCase);
 
             // Check "Add keys" (ConditionPlayerMustHaveAnyOfPlayerKeys / RequiredGlobalKeys)
             if (raid.RequiredKeysAny != null && raid.RequiredKeysAny.Count > 0)

@@ -247,7 +247,7 @@ namespace RaidMaster.Core
             try
             {
                 string json = ReadCompressedPackage(pkg);
-                RaidManager.LoadFromJsonString(json, persist: false);
+                RaidManager.LoadFromJsonString(json, saveToDisk: false);
                 Plugin.Log.LogInfo("Synced live RaidMaster database from server.");
             }
             catch (Exception ex)
@@ -276,7 +276,7 @@ namespace RaidMaster.Core
                 string json = ReadCompressedPackage(pkg);
                 // Unlike the client path, an admin push is persisted on the server before it is
                 // rebroadcast.
-                RaidManager.LoadFromJsonString(json, persist: true);
+                RaidManager.LoadFromJsonString(json, saveToDisk: true);
                 BroadcastDatabaseToAllClients();
                 Plugin.Log.LogInfo(string.Format("Admin peer {0} pushed live RaidMaster update to all clients.", sender));
             }

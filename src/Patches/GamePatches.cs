@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using RaidMaster.Core;
 using RaidMaster.Models;
+using RaidMaster.UI;
 using UnityEngine;
 
 namespace RaidMaster.Patches
