@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
@@ -273,18 +274,34 @@ namespace UnityEngine
         public static void EndFrame() => _pressed.Clear();
     }
 
+    /// <summary>Public fields only, enums as numbers and lists as arrays.</summary>
     public static class JsonUtility
     {
+        private static readonly JsonSerializerOptions _compact = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } }
+        };
+        private static readonly JsonSerializerOptions _pretty = new JsonSerializerOptions(_compact) { WriteIndented = true };
+
         public static string ToJson(object obj) => ToJson(obj, false);
 
         public static string ToJson(object obj, bool prettyPrint)
         {
-            return JsonSerializer.Serialize(obj, obj.GetType(), new JsonSerializerOptions { IncludeFields = true, WriteIndented = prettyPrint });
+            return JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? _pretty : _compact);
         }
 
         public static T FromJson<T>(string json)
         {
-            return JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { IncludeFields = true });
+            return JsonSerializer.Deserialize<T>(json, _compact);
+        }
+
+        private static void FieldsOnly(JsonTypeInfo typeInfo)
+        {
+            foreach (JsonPropertyInfo property in typeInfo.Properties.Where(p => p.AttributeProvider is PropertyInfo).ToList())
+            {
+                typeInfo.Properties.Remove(property);
+            }
         }
     }
 
