@@ -51,6 +51,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         m_isServer = s_startAsServer;
+        // The server is peer 1; a client is peer 2 of it.
         ZRoutedRpc.instance = new ZRoutedRpc(m_isServer ? ZRoutedRpc.ServerPeerID : ZRoutedRpc.ServerPeerID + 1);
     }
 

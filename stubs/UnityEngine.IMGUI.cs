@@ -5,7 +5,6 @@
 // views, styles, colours and the matrix only keep their values.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
