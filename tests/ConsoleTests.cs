@@ -65,6 +65,10 @@ namespace RaidMaster.Tests
             Assert.Equal(("Hold the gate!", "The gate held.", 45f, "ThunderStorm"), (Running.m_startMessage, Running.m_endMessage, Running.m_duration, Running.m_forceEnvironment));
             Assert.Equal(90f, Raid("army_eikthyr").Duration);
             var sentOverride = (string)Sent("NarrativeOverride").Single().m_args[0];
+            // Once the overridden run ends, later runs of the raid take the stored definition again.
+            Click("FORCE STOP ACTIVE RAID");
+            RandomEvent stored = RandEventSystem.instance.m_events.Single(e => e.m_name == "army_eikthyr");
+            Assert.Equal((Raid("army_eikthyr").StartMessage, 90f), (stored.m_startMessage, stored.m_duration));
 
             GUI.Type("Custom Start Banner", "");
             GUI.Type("Custom End Banner", "");
@@ -223,9 +227,11 @@ namespace RaidMaster.Tests
             Assert.Equal(("custom_raid_30", "Greydwarf"), (made.Name, made.Waves.Single().PrefabName));
 
             GUI.Type("Raid ID", "night_siege");
-            GUI.Type("Must Have Key(s)", "a, ,b");
+            GUI.Type("Must Have Key(s)", "a, ,b,");
             Click("Swamp", "+ Add Wave");
             Click("Remove");
+            // The typed text stays while it reads as the same keys, so a further key can follow the comma.
+            Assert.Contains("[a, ,b,]", GUI.Drawn);
             GUI.Type("Min Lvl", "3");
             Host.Frame(0f);
             Assert.Equal(("night_siege", "Swamp", "a|b"), (made.Name, string.Join("|", made.Biomes), string.Join("|", made.RequiredKeysAny)));

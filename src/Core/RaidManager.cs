@@ -172,7 +172,11 @@ namespace RaidMaster.Core
         {
             ActiveEventName = "";
             ActiveEventElapsedSeconds = 0f;
+            bool overridden = _pendingNarrativeEvent != null;
             _pendingNarrativeEvent = null;
+            // The override took the place of the raid's own event, so a rebuild puts it back for
+            // later runs.
+            if (overridden) ApplyToRandEventSystem();
         }
 
         public static void TickActiveEventElapsed(float dt)
@@ -759,7 +763,7 @@ namespace RaidMaster.Core
                 AutoRaidsPaused = Database.Global.AutoRaidsPaused,
                 CooldownRemainingSeconds = _cooldownRemaining,
                 ActiveRaidCount = Database.Raids.Count(r => r.Enabled),
-                NextCheckSeconds = Mathf.Max(0f, (Database.Global.CheckIntervalMinutes * 60f) - _masterCheckTimer),
+                NextCheckSeconds = Mathf.Max(0f, Mathf.Max(30f, Database.Global.CheckIntervalMinutes * 60f) - _masterCheckTimer),
                 OnlinePlayers = new List<string>()
             };
 

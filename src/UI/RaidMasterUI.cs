@@ -48,6 +48,9 @@ namespace RaidMaster.UI
         private int _editorSelectedRaidIdx = 0;
         private Vector2 _editorListScroll = Vector2.zero;
         private Vector2 _editorDetailScroll = Vector2.zero;
+        private string _keysReqText = "";
+        private string _keysNotText = "";
+        private string _typedFloatText = "";
 
         private int _pickingWaveIndex = -1;
         private string _prefabSearch = "";
@@ -635,19 +638,24 @@ namespace RaidMaster.UI
             GUILayout.BeginHorizontal();
             GUILayout.Label("Must Have Key(s):", GUILayout.Width(125f));
             // Keys are edited as comma-separated text. The list is rebuilt only when the text
-            // changes, trimming entries and dropping empty ones, so "a, ,b" becomes ["a", "b"].
+            // changes, trimming entries and dropping empty ones, so "a, ,b" becomes ["a", "b"]. The
+            // typed text is shown again while it reads as the same keys, so a comma awaits the next key.
             string keysReq = string.Join(", ", raid.RequiredKeysAny);
+            if (_keysReqText.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).SequenceEqual(raid.RequiredKeysAny)) keysReq = _keysReqText;
             string newKeysReq = GUILayout.TextField(keysReq);
             if (newKeysReq != keysReq)
                 raid.RequiredKeysAny = newKeysReq.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+            _keysReqText = newKeysReq;
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
             GUILayout.Label("Must NOT Have:", GUILayout.Width(125f));
             string keysNot = string.Join(", ", raid.NotRequiredKeysAny);
+            if (_keysNotText.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).SequenceEqual(raid.NotRequiredKeysAny)) keysNot = _keysNotText;
             string newKeysNot = GUILayout.TextField(keysNot);
             if (newKeysNot != keysNot)
                 raid.NotRequiredKeysAny = newKeysNot.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+            _keysNotText = newKeysNot;
             GUILayout.EndHorizontal();
 
             GUILayout.Space(10f);
@@ -849,13 +857,16 @@ namespace RaidMaster.UI
         }
 
         /// <summary>
-        /// Shows at most one decimal. Values typed outside [min, max] are clamped, and unparsable
-        /// text is dropped as in DrawIntField.
+        /// Shows at most one decimal, or the text last typed while it reads as the value, so that
+        /// "12." stays for a decimal to follow. Values typed outside [min, max] are clamped, and
+        /// unparsable text is dropped as in DrawIntField.
         /// </summary>
         private float DrawFloatField(string label, float value, float min, float max)
         {
             GUILayout.Label(label, GUILayout.Width(105f));
-            string s = GUILayout.TextField(value.ToString("0.#"), GUILayout.Width(50f));
+            string shown = float.TryParse(_typedFloatText, out float typed) && typed == value ? _typedFloatText : value.ToString("0.#");
+            string s = GUILayout.TextField(shown, GUILayout.Width(50f));
+            if (s != shown) _typedFloatText = s;
             if (float.TryParse(s, out float parsed))
                 value = Mathf.Clamp(parsed, min, max);
             return value;
