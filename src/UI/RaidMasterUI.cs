@@ -641,20 +641,20 @@ namespace RaidMaster.UI
             // changes, trimming entries and dropping empty ones, so "a, ,b" becomes ["a", "b"]. The
             // typed text is shown again while it reads as the same keys, so a comma awaits the next key.
             string keysReq = string.Join(", ", raid.RequiredKeysAny);
-            if (_keysReqText.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).SequenceEqual(raid.RequiredKeysAny)) keysReq = _keysReqText;
+            if (ParseKeys(_keysReqText).SequenceEqual(raid.RequiredKeysAny)) keysReq = _keysReqText;
             string newKeysReq = GUILayout.TextField(keysReq);
             if (newKeysReq != keysReq)
-                raid.RequiredKeysAny = newKeysReq.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+                raid.RequiredKeysAny = ParseKeys(newKeysReq);
             _keysReqText = newKeysReq;
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
             GUILayout.Label("Must NOT Have:", GUILayout.Width(125f));
             string keysNot = string.Join(", ", raid.NotRequiredKeysAny);
-            if (_keysNotText.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).SequenceEqual(raid.NotRequiredKeysAny)) keysNot = _keysNotText;
+            if (ParseKeys(_keysNotText).SequenceEqual(raid.NotRequiredKeysAny)) keysNot = _keysNotText;
             string newKeysNot = GUILayout.TextField(keysNot);
             if (newKeysNot != keysNot)
-                raid.NotRequiredKeysAny = newKeysNot.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+                raid.NotRequiredKeysAny = ParseKeys(newKeysNot);
             _keysNotText = newKeysNot;
             GUILayout.EndHorizontal();
 
@@ -870,6 +870,12 @@ namespace RaidMaster.UI
             if (float.TryParse(s, out float parsed))
                 value = Mathf.Clamp(parsed, min, max);
             return value;
+        }
+
+        /// <summary>Comma-separated keys, trimmed, with empty entries dropped.</summary>
+        private static List<string> ParseKeys(string text)
+        {
+            return text.Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrEmpty(s)).ToList();
         }
 
         private void ShowStatus(string msg)
