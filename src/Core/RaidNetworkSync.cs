@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace RaidMaster.Core
 {
-    /// <summary>Player-style client ↔ server database and Admin raid triggers.</summary>
+    /// <summary>Client ↔ server database sync, telemetry and admin raid triggers.</summary>
     public static class RaidNetworkSync
     {
         private const string RpcSyncDatabase = "RaidMaster_SyncDatabase";
@@ -419,10 +419,9 @@ namespace RaidMaster.Core
             RaidDefinition tempDef = JsonUtility.FromJson<RaidDefinition>(json);
             if (tempDef != null)
             {
-                // The seed starts at 0 for each override. Its updated value is discarded after the
-                // call.
-                int seed = 0;
-                RandomEvent tempEvt = RaidManager.BuildRandomEvent(tempDef, ref seed);
+                // The count of waves skipped for missing prefabs is not used here.
+                int skippedWaves = 0;
+                RandomEvent tempEvt = RaidManager.BuildRandomEvent(tempDef, ref skippedWaves);
                 RaidManager.ApplyTemporaryOverrideEvent(tempEvt);
             }
         }
