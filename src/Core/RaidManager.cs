@@ -290,8 +290,8 @@ namespace RaidMaster.Core
                 m_spawn = new List<SpawnSystem.SpawnData>()
             };
 
-            SiegeBreakerMode sb = Database.Global.SiegeBreaker;
-            bool smarten = sb != SiegeBreakerMode.Off;
+            SiegeBreakerMode siegeBreaker = Database.Global.SiegeBreaker;
+            bool siegeBreakerOn = siegeBreaker != SiegeBreakerMode.Off;
 
             foreach (var wDef in def.Waves)
             {
@@ -309,14 +309,14 @@ namespace RaidMaster.Core
                 }
 
                 // Scale down spawn radii slightly to reduce off-terrain spawn physics failures ("not on ground contact physics")
-                float minR = Database.Global.OverrideGlobalSpawnRadius ? Database.Global.GlobalSpawnRadiusMin : (smarten ? Mathf.Min(wDef.SpawnRadiusMin, 12f) : wDef.SpawnRadiusMin);
-                float maxR = Database.Global.OverrideGlobalSpawnRadius ? Database.Global.GlobalSpawnRadiusMax : (smarten ? Mathf.Min(wDef.SpawnRadiusMax, 38f) : wDef.SpawnRadiusMax);
+                float minR = Database.Global.OverrideGlobalSpawnRadius ? Database.Global.GlobalSpawnRadiusMin : (siegeBreakerOn ? Mathf.Min(wDef.SpawnRadiusMin, 12f) : wDef.SpawnRadiusMin);
+                float maxR = Database.Global.OverrideGlobalSpawnRadius ? Database.Global.GlobalSpawnRadiusMax : (siegeBreakerOn ? Mathf.Min(wDef.SpawnRadiusMax, 38f) : wDef.SpawnRadiusMax);
                 // This keeps the radius range non-empty. For example, min 40 / max 30 with no caps
                 // becomes 40/40.
                 if (maxR < minR) maxR = minR;
 
                 // FullBypass forces every wave to be allowed inside player bases.
-                bool spawnInsideBase = wDef.InsidePlayerBase || sb == SiegeBreakerMode.FullBypass;
+                bool spawnInsideBase = wDef.InsidePlayerBase || siegeBreaker == SiegeBreakerMode.FullBypass;
 
                 var spawnData = new SpawnSystem.SpawnData
                 {
@@ -338,7 +338,7 @@ namespace RaidMaster.Core
                     m_maxLevel = Mathf.Clamp(wDef.MaxLevel, 1, 5),
                     m_huntPlayer = wDef.HuntPlayer,
                     m_insidePlayerBase = spawnInsideBase,
-                    m_canSpawnCloseToPlayer = spawnInsideBase || smarten || minR < 25f,
+                    m_canSpawnCloseToPlayer = spawnInsideBase || siegeBreakerOn || minR < 25f,
                     m_spawnAtDay = true, // Remove day/night locks so events trigger at any time
                     m_spawnAtNight = true,
                     m_inForest = true,
