@@ -167,7 +167,7 @@ namespace RaidMaster.UI
             GUI.backgroundColor = new Color(0.14f, 0.16f, 0.20f, 0.98f);
             // The returned rect carries the drag position between frames. The id must not clash
             // with any other GUI.Window id in the game.
-            _windowRect = GUI.Window(948271, _windowRect, DrawMainWindow, "RaidMaster v1.0.1 — Game Master Raid Console");
+            _windowRect = GUI.Window(948271, _windowRect, DrawMainWindow, $"{Plugin.PluginName} v{Plugin.PluginVersion} — Game Master Raid Console");
 
             // Restores the caller's matrix so other OnGUI code is not drawn at this window's
             // scale.
@@ -371,8 +371,7 @@ namespace RaidMaster.UI
                 if (GUILayout.Button("LAUNCH RAID NOW", GUILayout.Height(40f)))
                 {
                     // Blank or unparsable text leaves the duration at 0.
-                    float parsedDur = 0f;
-                    float.TryParse(_narrativeDurationStr, out parsedDur);
+                    float.TryParse(_narrativeDurationStr, out float parsedDur);
 
                     // The admin's own position is always sent. It falls back to the origin when
                     // there is no local player, and UseSenderPosition tells the receiver whether
