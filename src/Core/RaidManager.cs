@@ -529,12 +529,14 @@ namespace RaidMaster.Core
             return list;
         }
 
+        // The interval has a 30 s floor. For example, 0.25 minutes (15 s) still waits 30 s. The
+        // telemetry's next check counts down to the same value.
+        private static float MasterCheckIntervalSeconds => Mathf.Max(30f, Database.Global.CheckIntervalMinutes * 60f);
+
         private static void TickMasterClock(RandEventSystem res, float dt, List<PlayerCandidate> players)
         {
             _masterCheckTimer += dt;
-            // The interval has a 30 s floor. For example, 0.25 minutes (15 s) still waits 30 s.
-            float checkIntervalSec = Mathf.Max(30f, Database.Global.CheckIntervalMinutes * 60f);
-            if (_masterCheckTimer < checkIntervalSec)
+            if (_masterCheckTimer < MasterCheckIntervalSeconds)
             {
                 return;
             }
@@ -763,7 +765,7 @@ namespace RaidMaster.Core
                 AutoRaidsPaused = Database.Global.AutoRaidsPaused,
                 CooldownRemainingSeconds = _cooldownRemaining,
                 ActiveRaidCount = Database.Raids.Count(r => r.Enabled),
-                NextCheckSeconds = Mathf.Max(0f, Mathf.Max(30f, Database.Global.CheckIntervalMinutes * 60f) - _masterCheckTimer),
+                NextCheckSeconds = Mathf.Max(0f, MasterCheckIntervalSeconds - _masterCheckTimer),
                 OnlinePlayers = new List<string>()
             };
 
